@@ -65,6 +65,7 @@ namespace taranchuk_mechsuits
                 components.Add(new MechComponent { def = def });
         }
 
+        /// <summary>The library's own per-tick upkeep is not part of this replacement.</summary>
         public override void CompTick() { }
 
         /// <summary>A frame that leaves the map carries no pilots.</summary>

@@ -24,8 +24,6 @@ namespace Verse
     {
         private static readonly Dictionary<string, T> defsByName = new Dictionary<string, T>();
 
-        public static IEnumerable<T> AllDefs => defsByName.Values;
-
         public static void Add(T def) => defsByName[def.defName] = def;
 
         public static T GetNamed(string defName)

@@ -21,11 +21,7 @@ namespace Verse
         {
             get
             {
-                if (workerInt == null)
-                {
-                    workerInt = (ThoughtWorker)Activator.CreateInstance(workerClass);
-                    workerInt.def = this;
-                }
+                if (workerInt == null) workerInt = (ThoughtWorker)Activator.CreateInstance(workerClass);
                 return workerInt;
             }
         }
@@ -39,8 +35,6 @@ namespace Verse
 
     public abstract class ThoughtWorker
     {
-        public ThoughtDef def;
-
         public ThoughtState CurrentState(Pawn p) => CurrentStateInternal(p);
 
         protected abstract ThoughtState CurrentStateInternal(Pawn p);
@@ -127,13 +121,11 @@ namespace RimWorld
     public class Ability
     {
         public readonly Pawn pawn;
-        public readonly AbilityDef def;
         public readonly List<CompAbilityEffect> comps = new List<CompAbilityEffect>();
 
         public Ability(Pawn pawn, AbilityDef def)
         {
             this.pawn = pawn;
-            this.def = def;
             foreach (CompProperties_AbilityEffect props in def.comps)
             {
                 var comp = (CompAbilityEffect)Activator.CreateInstance(props.compClass);
