@@ -31,6 +31,7 @@ namespace GundamIBO.Tests
             Assert.Equal("IBO_GjallarhornSoldier", leader.kindDef.defName);
             Assert.Equal("Human", leader.def.defName);
             Assert.Same(gjallarhorn, leader.Faction);
+            Assert.True(Find.WorldPawns.Contains(leader));
 
             gjallarhorn.FactionTick();
             Assert.Same(leader, gjallarhorn.leader);
@@ -61,6 +62,7 @@ namespace GundamIBO.Tests
             Assert.True(caster.Position.InHorDistOf(target.Position, 1f) && caster.Position != target.Position);
             Assert.Contains("[Sound] IBO_RushStrikeImpact played at (20, 0, 10).", log);
             Assert.Equal(700, target.HitPoints);
+            Assert.Equal(1000, caster.HitPoints);
             Assert.True(bystander.Dead);
             Assert.Equal(100, far.HitPoints);
             Assert.DoesNotContain(log, l => l.StartsWith("[Camera]"));

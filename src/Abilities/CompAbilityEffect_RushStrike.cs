@@ -5,6 +5,7 @@
  * properties class holds the damage numbers, flags and optional visuals, and its constructor binds
  * itself to this comp class.
  */
+using System.Collections.Generic;
 using Verse;
 using Verse.Sound;
 using RimWorld;
@@ -64,7 +65,8 @@ namespace GundamIBO.Abilities
             // Step 3: Apply damage
             if (Props.explosionRadius > 0f)
             {
-                GenExplosion.DoExplosion(hitCell, caster.Map, Props.explosionRadius, Props.damageDef, caster, Props.damageAmount, Props.armorPenetration, null, null, null, target.Thing);
+                GenExplosion.DoExplosion(hitCell, caster.Map, Props.explosionRadius, Props.damageDef, caster, Props.damageAmount, Props.armorPenetration, null, null, null, target.Thing,
+                    ignoredThings: new List<Thing> { caster });
             }
             else
             {

@@ -1,11 +1,13 @@
 /*
  * Gives the faction whose def is IBO_Gjallarhorn a leader whenever it has none, generated as an
- * IBO_GjallarhornSoldier pawn of that faction. The check runs before every FactionTick, so a
- * missing leader is replaced on a later tick. Generation errors are caught and logged as warnings.
+ * IBO_GjallarhornSoldier pawn of that faction and kept among the world pawns. The check runs
+ * before every FactionTick, so a missing leader is replaced on a later tick. Generation errors are
+ * caught and logged as warnings.
  */
 using HarmonyLib;
 using Verse;
 using RimWorld;
+using RimWorld.Planet;
 
 namespace GundamIBO.HarmonyPatches
 {
@@ -28,6 +30,7 @@ namespace GundamIBO.HarmonyPatches
             {
                 Pawn leader = PawnGenerator.GeneratePawn(leaderKind, __instance);
                 __instance.leader = leader;
+                Find.WorldPawns.PassToWorld(leader, PawnDiscardDecision.KeepForever);
             }
             catch (System.Exception ex)
             {

@@ -306,5 +306,6 @@ namespace Verse
         public static readonly List<Map> Maps = new List<Map>();
         public static readonly TickManager TickManager = new TickManager();
         public static readonly CameraDriver CameraDriver = new CameraDriver();
+        public static readonly RimWorld.Planet.WorldPawns WorldPawns = new RimWorld.Planet.WorldPawns();
     }
 }

@@ -60,6 +60,18 @@ namespace Verse.Sound
 namespace RimWorld.Planet
 {
     public readonly record struct TargetInfo(IntVec3 Cell, Map Map);
+
+    public enum PawnDiscardDecision { KeepForever }
+
+    /// <summary>The pawns the world keeps and saves while they are on no map.</summary>
+    public class WorldPawns
+    {
+        private readonly HashSet<Pawn> pawns = new HashSet<Pawn>();
+
+        public void PassToWorld(Pawn pawn, PawnDiscardDecision discardMode) => pawns.Add(pawn);
+
+        public bool Contains(Pawn pawn) => pawns.Contains(pawn);
+    }
 }
 
 namespace RimWorld
@@ -161,10 +173,12 @@ namespace RimWorld
         /// <summary>Damages every spawned thing within the radius of the center.</summary>
         public static void DoExplosion(IntVec3 center, Map map, float radius, DamageDef damType, Thing instigator,
                                        int damAmount = -1, float armorPenetration = -1f, SoundDef explosionSound = null,
-                                       ThingDef weapon = null, ThingDef projectile = null, Thing intendedTarget = null)
+                                       ThingDef weapon = null, ThingDef projectile = null, Thing intendedTarget = null,
+                                       List<Thing> ignoredThings = null)
         {
             Log.Message($"[Explosion] {damType.defName} of radius {radius} at {center}.");
-            foreach (Thing thing in map.spawnedThings.Where(t => t.Position.InHorDistOf(center, radius)).ToList())
+            foreach (Thing thing in map.spawnedThings.Where(t => t.Position.InHorDistOf(center, radius)
+                                                                && ignoredThings?.Contains(t) != true).ToList())
                 thing.TakeDamage(new DamageInfo(damType, damAmount, armorPenetration, -1f, instigator));
         }
     }
