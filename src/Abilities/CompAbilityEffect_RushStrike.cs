@@ -36,7 +36,7 @@ namespace GundamIBO.Abilities
                 return;
             }
 
-            // Step 1: Dash
+            // Dash
             IntVec3 hitCell = target.Cell;
             IntVec3 originCell = caster.Position;
 
@@ -59,10 +59,10 @@ namespace GundamIBO.Abilities
                 }
             }
 
-            // Step 2: Impact sound
+            // Impact sound
             Props.impactSound?.PlayOneShot(new TargetInfo(hitCell, caster.Map));
 
-            // Step 3: Apply damage
+            // Apply damage
             if (Props.explosionRadius > 0f)
             {
                 GenExplosion.DoExplosion(hitCell, caster.Map, Props.explosionRadius, Props.damageDef, caster, Props.damageAmount, Props.armorPenetration, null, null, null, target.Thing,

@@ -17,7 +17,7 @@ using Verse.AI;
 namespace GundamIBO.HarmonyPatches
 {
     // ===================================================================
-    // PATCH 1 — JobDriver_EnterMechSuit(AsPilot).MakeNewToils
+    // JobDriver_EnterMechSuit(AsPilot).MakeNewToils
     // After a pilot mounts their frame, clear any stale state hediffs on
     // the frame and apply the sync state for the pilot. Only AsPilot is
     // handled here.
@@ -93,7 +93,7 @@ namespace GundamIBO.HarmonyPatches
     }
 
     // ===================================================================
-    // PATCH 2 — CompMechSuit.CompTick (postfix)
+    // CompMechSuit.CompTick (postfix)
     // Self-heal: any mech with state hediffs but no pilots gets cleaned up.
     // Also fires a queued refuel on the first tick after spawn.
     // ===================================================================
@@ -147,7 +147,7 @@ namespace GundamIBO.HarmonyPatches
     }
 
     // ===================================================================
-    // PATCH 3 — CompMechSuit.PostDeSpawn (postfix)
+    // CompMechSuit.PostDeSpawn (postfix)
     // Safety net for mech destruction/despawn regardless of cause.
     // ===================================================================
 
@@ -187,7 +187,7 @@ namespace GundamIBO.HarmonyPatches
     }
 
     // ===================================================================
-    // PATCH 4 — JobDriver_UndockMech.MakeNewToils (toil injection)
+    // JobDriver_UndockMech.MakeNewToils (toil injection)
     // When the pilot is removed from the mech, clear the mech's state
     // hediffs.
     // ===================================================================
@@ -263,7 +263,7 @@ namespace GundamIBO.HarmonyPatches
     }
 
     // ===================================================================
-    // PATCH 5 — IBO_ThoughtWorker_AVPain
+    // IBO_ThoughtWorker_AVPain
     // Applies a mood penalty to pawns who have Alaya-Vijnana installed
     // (IBO_AlayaVijnana hediff present).
     // ===================================================================
@@ -290,7 +290,7 @@ namespace GundamIBO.HarmonyPatches
     }
 
     // ===================================================================
-    // PATCH 5 HELPER — wires IBO_ThoughtWorker_AVPain to the ThoughtDef
+    // Wires IBO_ThoughtWorker_AVPain to the ThoughtDef
     // (called from GundamIBO_Mod).
     // ===================================================================
 
